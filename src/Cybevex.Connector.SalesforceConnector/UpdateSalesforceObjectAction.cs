@@ -2,10 +2,9 @@ namespace SalesforceConnector
 {
     using System;
     using System.Collections.Generic;
-    using Cybevex.Action;
-    using Cybevex.Model;
-    using Cybevex.QAWizard;
-    using Cybevex.QAWizard.Design;
+    using Intelledox.Action;
+    using Intelledox.Model;
+    using Intelledox.QAWizard;
 
     internal class UpdateSalesforceObjectAction : ActionProvider
     {

@@ -38,5 +38,61 @@ namespace SalesforceConnector
             return false;
         }
 
+        public override ActionResult Run(ActionProperties properties)
+        {
+            ActionResult result = new ActionResult { Result = ActionResultType.Error };
+
+            try
+            {
+                SalesforceConnectorSettings connectorActionSettings = new SalesforceConnectorSettings(properties.BusinessUnitGuid);
+                string entityId = string.Empty, visibility = string.Empty, shareType = string.Empty;
+                foreach (ActionInput input in properties.ActionInputs)
+                {
+                    if (input.ElementTypeId == _input_SfRelatedObjectID)
+                        entityId = input.OutputValue;
+                    else if (input.ElementTypeId == _input_FieldVisibility)
+                        visibility = input.OutputValue;
+                    else if (input.ElementTypeId == _input_FieldShareType)
+                        shareType = input.OutputValue;
+                    else if (input.ElementTypeId == _input_Field)
+                        CreateSalesforceObjectAction.AddFieldValue(connectorActionSettings, input, properties);
+                }
+
+                if (connectorActionSettings.DebugMode)
+                {
+                    CreateSalesforceObjectAction.AddInfoMessage("Begin Create Document Action for Entity Id " + entityId, properties);
+                }
+
+                if (string.IsNullOrEmpty(entityId))
+                {
+                    properties.AddMessage("Create Salesforce Document Action error: Entity Id to Link to cannot be blank. Check Design Settings on the Action: " + properties.Action.ActionModel.Name);
+                    result.Result = ActionResultType.Error;
+                }
+                else
+                {
+                    SalesforceHelper sfHelper = new SalesforceHelper(connectorActionSettings);
+
+                    foreach (ActionDocument document in properties.Documents)
+                    {
+                        string documentId = sfHelper.CreateDocument(document.Name, SqlHelper.ReadToEnd(document.Content), entityId, shareType, visibility);
+
+                        if (connectorActionSettings.DebugMode)
+                        {
+                            CreateSalesforceObjectAction.AddInfoMessage("Linked Document " + document.Name + " Id " + documentId + " to " + entityId, properties);
+                        }
+                    }
+
+                    result.Result = ActionResultType.Success;
+                }
+            }
+            catch (Exception ex)
+            {
+                properties.AddMessage("Create Salesforce Document Action error: " + ex.Message);
+                result.Result = ActionResultType.Error;
+            }
+
+            return result;
+        }
+
     }
 }

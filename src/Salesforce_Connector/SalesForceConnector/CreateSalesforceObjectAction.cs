@@ -59,6 +59,53 @@ namespace SalesforceConnector
         { return true; }
 
 
+        public override ActionResult Run(ActionProperties properties)
+        {
+            ActionResult result = new ActionResult { Result = ActionResultType.Error };
+
+            try
+            {
+                SalesforceConnectorSettings actionSettings = GetActionSettings(properties);
+                if (actionSettings.DebugMode) { AddInfoMessage("Begin Create Object Action", properties); }
+
+                if (string.IsNullOrEmpty(actionSettings.SfObjectType))
+                {
+                    properties.AddMessage("Create Salesforce Object Action error: Object Type cannot be blank. Check Design Settings on the Action: " + properties.Action.ActionModel.Name);
+                    result.Result = ActionResultType.Error;
+                }
+                else
+                {
+                    SalesforceHelper sfHelper = new SalesforceHelper(actionSettings);
+
+                    if (!string.IsNullOrEmpty(actionSettings.SfExternalIdName) && !string.IsNullOrEmpty(actionSettings.SfExternalId))
+                    {
+                        actionSettings.SfObjectId = sfHelper.FindObjectId(actionSettings.SfExternalIdName, EscapeText(actionSettings.SfExternalId));
+                    }
+
+                    if (string.IsNullOrEmpty(actionSettings.SfObjectId))
+                    {
+                        actionSettings.SfObjectId = sfHelper.CreateObject();
+                        if (actionSettings.DebugMode) { AddInfoMessage("Created Object " + actionSettings.SfObjectType + " Id " + actionSettings.SfObjectId, properties); }
+                    }
+                    else
+                    {
+                        sfHelper.UpdateObject();
+                        if (actionSettings.DebugMode) { AddInfoMessage("Updated Object " + actionSettings.SfObjectType + " Id " + actionSettings.SfObjectId, properties); }
+                    }
+
+                    result.Outputs.Add(new ActionOutput { ID = _output_ID, Name = _output_ID_Name, Value = actionSettings.SfObjectId });
+                    result.Result = ActionResultType.Success;
+                }
+            }
+            catch (Exception ex)
+            {
+                properties.AddMessage("Create Salesforce Object Action error: " + ex.Message);
+                result.Result = ActionResultType.Error;
+            }
+
+            return result;
+        }
+
         public static void AddInfoMessage(string message, ActionProperties properties)
         {
             properties.Wizard.AddMessage(new Message(properties.Action.ActionModel.Name + ": " + message, MessageLevel.Info));
@@ -87,25 +134,33 @@ namespace SalesforceConnector
                 }
                 else if (ai.ElementTypeId == _input_Field)
                 {
-                    if (actionSettings.FieldValues == null)
-                        actionSettings.FieldValues = new System.Collections.Generic.Dictionary<string, string>();
-
-                    // Split the input whack into field name and field value
-                    if (ai.OutputValue.Contains("="))
-                    {
-                        string[] parts = ai.OutputValue.Split(new char[] { '=' }, 2);
-                        string fieldName = parts[0].Trim();
-                        string fieldValue = parts[1].Trim().TrimStart(new char[] { '\"' }).TrimEnd(new char[] { '\"' }).Replace("\\\"", "\"").Replace("|", ";");
-                        if (!actionSettings.FieldValues.ContainsKey(fieldName))
-                        {
-                            actionSettings.FieldValues.Add(fieldName, fieldValue);
-                            if (actionSettings.DebugMode) { AddInfoMessage("Input::" + ai.OutputValue, properties); }
-                        }
-                    }
+                    AddFieldValue(actionSettings, ai, properties);
                 }
             }
 
             return actionSettings;
+        }
+
+        /// <summary>
+        /// Adds a "Field" input, Name=Value, to the field values of the settings
+        /// </summary>
+        internal static void AddFieldValue(SalesforceConnectorSettings actionSettings, ActionInput ai, ActionProperties properties)
+        {
+            if (actionSettings.FieldValues == null)
+                actionSettings.FieldValues = new System.Collections.Generic.Dictionary<string, string>();
+
+            // Split the input whack into field name and field value
+            if (ai.OutputValue.Contains("="))
+            {
+                string[] parts = ai.OutputValue.Split(new char[] { '=' }, 2);
+                string fieldName = parts[0].Trim();
+                string fieldValue = parts[1].Trim().TrimStart(new char[] { '\"' }).TrimEnd(new char[] { '\"' }).Replace("\\\"", "\"").Replace("|", ";");
+                if (!actionSettings.FieldValues.ContainsKey(fieldName))
+                {
+                    actionSettings.FieldValues.Add(fieldName, fieldValue);
+                    if (actionSettings.DebugMode) { AddInfoMessage("Input::" + ai.OutputValue, properties); }
+                }
+            }
         }
 
     }
