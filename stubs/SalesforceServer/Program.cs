@@ -314,12 +314,12 @@ namespace SalesforceServer
     }
 
     /// <summary>
-    /// A WHERE condition: AND, OR, NOT, parentheses, = != &lt;&gt; &lt; &lt;= &gt; &gt;=, [NOT] LIKE, [NOT] BETWEEN x AND y,
-    /// over quoted strings, numbers, true, false, null, field names and their + concatenation.
+    /// A WHERE condition as the connector writes it: AND, OR, parentheses, = &lt;&gt; &lt; &lt;= &gt; &gt;=, [NOT] LIKE,
+    /// [NOT] BETWEEN x AND y, over quoted strings, numbers, true, false, field names and their + concatenation.
     /// </summary>
     public class Soql
     {
-        private static readonly Regex _token = new Regex(@"\G\s*(?:'(?<s>(?:\\.|''|[^'\\])*)'|(?<n>-?\d+(?:\.\d+)?)(?![\w-])|(?<o><>|!=|<=|>=|[=<>+()])|(?<w>[A-Za-z_][\w.]*))\s*");
+        private static readonly Regex _token = new Regex(@"\G\s*(?:'(?<s>(?:\\.|''|[^'\\])*)'|(?<n>-?\d+(?:\.\d+)?)(?![\w-])|(?<o><>|<=|>=|[=<>+()])|(?<w>[A-Za-z_][\w.]*))\s*");
         private readonly List<KeyValuePair<char, string>> _tokens = new List<KeyValuePair<char, string>>();
         private readonly Func<string, string> _fieldName;
         private JObject _record;
@@ -389,16 +389,14 @@ namespace SalesforceServer
 
         private bool And()
         {
-            bool result = Not();
+            bool result = Group();
             while (Accept("AND"))
-                result = Not() & result;
+                result = Group() & result;
             return result;
         }
 
-        private bool Not()
+        private bool Group()
         {
-            if (Accept("NOT"))
-                return !Not();
             if (Accept("("))
             {
                 bool result = Or();
@@ -434,7 +432,6 @@ namespace SalesforceServer
             switch (op)
             {
                 case "=": return equal;
-                case "!=":
                 case "<>": return !equal;
                 case "<": return order < 0;
                 case "<=": return order <= 0;
@@ -469,7 +466,6 @@ namespace SalesforceServer
                     {
                         case "true": return new JValue(true);
                         case "false": return new JValue(false);
-                        case "null": return JValue.CreateNull();
                         default: return _record[_fieldName(token.Value)] ?? JValue.CreateNull();
                     }
                 default:
