@@ -136,7 +136,7 @@ namespace SalesforceServer
                 case "GET query/1":
                     return Query(request.QueryString["q"] ?? string.Empty);
                 case "GET sobjects/1":
-                    return new JObject { ["sobjects"] = new JArray(((JObject)_org["objects"]).Properties().Select(p => new JObject { ["name"] = p.Name, ["label"] = p.Name, ["keyPrefix"] = p.Value["keyPrefix"] })) };
+                    return new JObject { ["sobjects"] = new JArray(((JObject)_org["objects"]).Properties().Select(p => new JObject { ["name"] = p.Name })) };
                 case "GET sobjects/3" when parts[2] == "describe":
                     return Describe(parts[1]);
                 case "POST sobjects/2":
@@ -168,7 +168,7 @@ namespace SalesforceServer
             status = 200;
             string accessToken = "00D" + Guid.NewGuid().ToString("N");
             _accessTokens.Add(accessToken);
-            return new JObject { ["access_token"] = accessToken, ["instance_url"] = _url, ["token_type"] = "Bearer", ["issued_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString() };
+            return new JObject { ["access_token"] = accessToken, ["instance_url"] = _url };
         }
 
         private static JObject OAuthError(string error, string description)
@@ -223,11 +223,11 @@ namespace SalesforceServer
                 }
                 fields.Add(new JObject
                 {
-                    ["name"] = field["name"], ["label"] = field["label"] ?? field["name"], ["type"] = field["type"], ["picklistValues"] = picklistValues,
+                    ["name"] = field["name"], ["type"] = field["type"], ["picklistValues"] = picklistValues,
                     ["dependentPicklist"] = controlling != null, ["controllerName"] = field["controllerName"]
                 });
             }
-            return new JObject { ["name"] = sobject.Name, ["label"] = sobject.Name, ["keyPrefix"] = sobject.Value["keyPrefix"], ["fields"] = fields };
+            return new JObject { ["name"] = sobject.Name, ["fields"] = fields };
         }
 
         private string Create(string objectName, JObject values)
