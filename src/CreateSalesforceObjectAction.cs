@@ -29,7 +29,7 @@ namespace SalesforceConnector
 
 
         /// <summary>
-        /// Create a new SalesForce Connector Action Proiver
+        /// Create a new SalesForce Connector Action Provider
         /// </summary>
         public CreateSalesforceObjectAction()
         {

@@ -46,7 +46,7 @@ namespace SalesforceConnector
         /// <summary>
         /// Registers the Salesforce connector settings from the calling provider.
         /// </summary>
-        /// <param name="caller">The _caller provider.</param>
+        /// <param name="caller">The caller provider.</param>
         public static void RegisterConnectorSettings(InfinitiProviderBase caller)
         {
             caller.RegisterConnectorSettingsType(_SettingsType, _SettingsTypeName);
@@ -86,7 +86,7 @@ namespace SalesforceConnector
         /// <param name="consumerKey">SalesForce application key</param>
         /// <param name="consumerSecret">SalesForce application secret token</param>
         /// <param name="url">SalesForce API URL</param>
-        /// <param name="debugMode">Run the _connector in debug mode</param>
+        /// <param name="debugMode">Run the connector in debug mode</param>
         public SalesforceConnectorSettings(string username, string password, string token, string consumerKey, string consumerSecret, string url, bool debugMode)
         {
             Username = username;
@@ -107,23 +107,23 @@ namespace SalesforceConnector
         }
 
         /// <summary>
-        /// Gets the connector _settings from the design site.
+        /// Gets the connector settings from the design site.
         /// </summary>
         /// <param name="businessUnitGuid">The business unit unique identifier.</param>
         private void GetConnectorSettings(Guid businessUnitGuid)
         {
-            ConnectorSettingsElementTypeCollection _settings = ConnectorSettingsElementTypeController.GetConnectorSettingsElementTypes(businessUnitGuid, _SettingsType);
+            ConnectorSettingsElementTypeCollection settings = ConnectorSettingsElementTypeController.GetConnectorSettingsElementTypes(businessUnitGuid, _SettingsType);
 
-            Username = _settings[_Setting_Username].ElementValue;
-            Password = _settings[_Setting_Password].ElementValue;
-            Token = _settings[_Setting_Token].ElementValue;
+            Username = settings[_Setting_Username].ElementValue;
+            Password = settings[_Setting_Password].ElementValue;
+            Token = settings[_Setting_Token].ElementValue;
 
-            ConsumerKey = _settings[_Setting_ConsumerKey].ElementValue;
-            ConsumerSecret = _settings[_Setting_ConsumerSecret].ElementValue;
+            ConsumerKey = settings[_Setting_ConsumerKey].ElementValue;
+            ConsumerSecret = settings[_Setting_ConsumerSecret].ElementValue;
 
-            Url = _settings[_Setting_Url].ElementValue;
+            Url = settings[_Setting_Url].ElementValue;
             
-            DebugMode = Boolean.Parse(_settings[_Setting_DebugMode].ElementValue);
+            DebugMode = Boolean.Parse(settings[_Setting_DebugMode].ElementValue);
         }
     }
 }
