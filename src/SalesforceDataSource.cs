@@ -90,7 +90,7 @@ namespace SalesforceConnector
             {
                 var salesforceHelper = new SalesforceHelper(connectionString, username, password, false);
                 result = salesforceHelper.GetPicklistValues(_objectType_SfObject, query,
-                        GetSchema(connectionString, query, objectType, criteria, username, password, windowsAuthentication)); ;
+                        GetSchema(connectionString, query, objectType, criteria, username, password, windowsAuthentication));
 
                 ApplyFilterCriteria(ref result, criteria);
             }
@@ -344,17 +344,16 @@ namespace SalesforceConnector
             if (schema.Columns.Contains(criteria.FieldName))
             {
                 DataColumn column = schema.Columns[criteria.FieldName];
-                int tempInt;
-                if (column.DataType == typeof(int) && int.TryParse(criteria.FieldValue, out tempInt))
+                if (column.DataType == typeof(int) && int.TryParse(criteria.FieldValue, out _))
                 {
                     sql = GetComparisonTypeSignVal(criteria, out fieldBeforeClause, false);
                 }
-                else if (column.DataType == typeof(DateTime) && DateTime.TryParse(criteria.FieldValue, out var temp))
+                else if (column.DataType == typeof(DateTime) && DateTime.TryParse(criteria.FieldValue, out _))
                 {
                     criteria.FieldValue = DateTime.Parse(criteria.FieldValue).ToString("yyyy-MM-dd HH:mm:ss", System.Threading.Thread.CurrentThread.CurrentCulture);
                     sql = GetComparisonTypeSignVal(criteria, out fieldBeforeClause, true);
                 }
-                else if (column.DataType == typeof(bool) && bool.TryParse(criteria.FieldValue, out var tempBool))
+                else if (column.DataType == typeof(bool) && bool.TryParse(criteria.FieldValue, out _))
                 {
                     sql = GetComparisonTypeSignVal(criteria, out fieldBeforeClause, false);
                 }

@@ -105,7 +105,6 @@ namespace SalesforceConnector
         {
             object result = null;
             SqlCommand command = null;
-            SqlParameter parameter = null;
 
             using (SqlConnection connection = new SqlConnection(ParseConnectionString(ConnectionString)))
             {
@@ -115,8 +114,7 @@ namespace SalesforceConnector
                 command.CommandType = CommandType.StoredProcedure;
                 foreach (SqlParameter sp in ParameterValues)
                 {
-                    parameter = sp;
-                    command.Parameters.Add(parameter);
+                    command.Parameters.Add(sp);
                 }
 
                 result = command.ExecuteScalar();
@@ -138,7 +136,6 @@ namespace SalesforceConnector
         {
             SqlConnection connection = new SqlConnection(ParseConnectionString(ConnectionString));
             SqlCommand command = null;
-            SqlParameter parameter = null;
 
             connection.Open();
 
@@ -148,8 +145,7 @@ namespace SalesforceConnector
             {
                 foreach (SqlParameter sp in ParameterValues)
                 {
-                    parameter = sp;
-                    command.Parameters.Add(parameter);
+                    command.Parameters.Add(sp);
                 }
             }
 
@@ -170,7 +166,6 @@ namespace SalesforceConnector
             DataSet returnResult = null;
             DataSet resultSet = new DataSet();
             SqlCommand command = null;
-            SqlParameter parameter = null;
             SqlDataAdapter adapter = null;
 
             using (SqlConnection connection = new SqlConnection(ParseConnectionString(ConnectionString)))
@@ -182,8 +177,7 @@ namespace SalesforceConnector
                 command.CommandTimeout = timeout;
                 foreach (SqlParameter sp in ParameterValues)
                 {
-                    parameter = sp;
-                    command.Parameters.Add(parameter);
+                    command.Parameters.Add(sp);
                 }
 
                 adapter = new SqlDataAdapter(command);
@@ -214,7 +208,6 @@ namespace SalesforceConnector
             DataSet returnResult = null;
             DataSet resultSet = new DataSet();
             SqlCommand command = null;
-            SqlParameter parameter = null;
             SqlDataAdapter adapter = null;
 
             using (SqlConnection connection = new SqlConnection(ParseConnectionString(ConnectionString)))
@@ -225,8 +218,7 @@ namespace SalesforceConnector
                 command.CommandType = CommandType.StoredProcedure;
                 foreach (SqlParameter sp in ParameterValues)
                 {
-                    parameter = sp;
-                    command.Parameters.Add(parameter);
+                    command.Parameters.Add(sp);
                 }
 
                 adapter = new SqlDataAdapter(command);
@@ -288,7 +280,6 @@ namespace SalesforceConnector
         public static void ExecuteNonQuery(string connectionString, String procedure, int timeout, params object[] parameterValues)
         {
             SqlCommand command = null;
-            SqlParameter parameter = null;
 
             using (SqlConnection connection = new SqlConnection(ParseConnectionString(connectionString)))
             {
@@ -299,8 +290,7 @@ namespace SalesforceConnector
                 command.CommandTimeout = timeout;
                 foreach (SqlParameter sp in parameterValues)
                 {
-                    parameter = sp;
-                    command.Parameters.Add(parameter);
+                    command.Parameters.Add(sp);
                 }
 
                 command.ExecuteNonQuery();
